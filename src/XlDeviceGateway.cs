@@ -55,10 +55,11 @@ namespace XlDeviceAccess
 
         private async Task InternalConnectAsync(Ipv4ConnectionInfo info, CancellationToken ct)
         {
-            // If ct is cancelled, the loop just ends without throwing, and ConnectAsync goes on to
-            // CreateProxy with whatever handle the last attempt left.
-            while (!ct.IsCancellationRequested)
+            // If ct is cancelled, the next attempt throws OperationCanceledException instead of
+            // letting ConnectAsync go on to CreateProxy with whatever handle the last attempt left.
+            while (true)
             {
+                ct.ThrowIfCancellationRequested();
                 int status = _orb.OpenTcpConnection(info.EndPoint.Address.ToString(), (ushort)info.EndPoint.Port, out _connectionHandle);
 
                 // These statuses are treated as transient while the link is still syncing, so the
@@ -81,8 +82,9 @@ namespace XlDeviceAccess
 
         private async Task InternalConnectAsync(UsbConnectionInfo info, CancellationToken ct)
         {
-            while (!ct.IsCancellationRequested)
+            while (true)
             {
+                ct.ThrowIfCancellationRequested();
                 int status = _orb.OpenUsbConnection(info.HardwareType, info.HardwareIndex, XlApiServer.UsbConnectionName, out _connectionHandle);
 
                 // Same transient statuses and 100 ms retry as the TCP path; Thread.Sleep blocks

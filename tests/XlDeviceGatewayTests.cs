@@ -79,7 +79,7 @@ namespace XlDeviceAccess.Tests
 
             using var cts = new CancellationTokenSource(300);
             var nothingServed = new Ipv4ConnectionInfo(new IPEndPoint(IPAddress.Loopback, 5199));
-            await Assert.ThrowsAsync<DeviceRpcException>(() => _gateway.ConnectAsync(nothingServed, cts.Token));
+            await Assert.ThrowsAsync<OperationCanceledException>(() => _gateway.ConnectAsync(nothingServed, cts.Token));
             await Assert.ThrowsAsync<DeviceRpcException>(() => _gateway.ConnectAsync(new UsbConnectionInfo(57, 9), CancellationToken.None));
 
             await _gateway.ConnectAsync(new Ipv4ConnectionInfo(_endPoint), CancellationToken.None);
