@@ -189,8 +189,8 @@ namespace XlDeviceAccess
             CheckStatus(_client.BackupVasetCount(out var backupVasetCount));
             for (var i = 0U; i < backupVasetCount; i++)
             {
-                CheckStatus(_client.GetVaset(i, out var backupAssy));
-                yield return backupAssy;
+                CheckStatus(_client.GetVaset(i, out var backupVaset));
+                yield return backupVaset;
             }
         }
 
