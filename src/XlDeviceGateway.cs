@@ -113,9 +113,7 @@ namespace XlDeviceAccess
 
             CheckStatus(_client.DiscoverDevices(out var data));
 
-            var devices = JsonConvert.DeserializeObject<List<DeviceBrief>>(data);
-
-            return devices;
+            return JsonConvert.DeserializeObject<List<DeviceBrief>>(data);
         }
 
         public IEnumerable<DeviceInfo> ConnectedDevices(int hwType, int hwIndex)
@@ -132,9 +130,7 @@ namespace XlDeviceAccess
 
             CheckStatus(_client.GetDeviceDetails(out var data));
 
-            var devices = JsonConvert.DeserializeObject<List<DeviceInfo>>(data);
-
-            return devices;
+            return JsonConvert.DeserializeObject<List<DeviceInfo>>(data);
         }
 
         public byte[] GetGpbModel(Guid deviceUid)
